@@ -415,11 +415,12 @@ namespace ObsaVio.QuickViewPlugin
                     }
                 }
 
-                // Send packet via UDP broadcast
+                // Send packet via UDP, to the WakeOnLanAddress setting or else to the broadcast address
                 UdpClient client = new UdpClient();
-                // The packet is sent to the limited broadcast address on UDP port 4000, so it
-                // reaches only the local subnet.
-                client.Connect(IPAddress.Broadcast, 4000);
+                // With the setting empty the packet goes to the limited broadcast address on UDP
+                // port 4000, so it reaches only the local subnet.
+                string wakeOnLanAddress = Utilities.GetAppSetting("WakeOnLanAddress");
+                client.Connect(String.IsNullOrEmpty(wakeOnLanAddress) ? IPAddress.Broadcast : IPAddress.Parse(wakeOnLanAddress), 4000);
                 client.Send(packet, packet.Length);
 
                 // True means the datagram was handed to the socket; no reply from the device is

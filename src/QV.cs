@@ -182,7 +182,7 @@ namespace ObsaVio.QuickViewPlugin
             bool found = false;
             lock (menu)
             {
-                MenuOption menuOption = menu.Find(m => m.Tag == status.SerialNumber) as MenuOption;
+                MenuOption menuOption = menu.Find(m => m.Tag is IDeviceViewModel && string.Compare(((IDeviceViewModel)m.Tag).SerialNumber, status.SerialNumber, true) == 0) as MenuOption;
                 if (menuOption != null)
                 {
                     BuildTransferMenu(menuOption.Children, (IDeviceViewModel)menuOption.Tag, status);
@@ -302,9 +302,9 @@ namespace ObsaVio.QuickViewPlugin
         private void DiscoverDevices()
         {
             // Make sure only one device discovery runs at a time for each user account
-            // The user SID is used so that the mutex name is distinct for each user account
+            // The user account name is used so that the mutex name is distinct for each user account
             WindowsIdentity wIdentity = WindowsIdentity.GetCurrent();
-            string cleanUserSID = Regex.Replace(wIdentity.User.ToString(), @"\W|_", "");
+            string cleanUserSID = Regex.Replace(wIdentity.Name, @"\W|_", "");
             string mutexName = String.Format("DiscoverDevices{0}", cleanUserSID);
             bool created = false;
             using (var mutex = new Mutex(true, mutexName, out created))
@@ -339,6 +339,7 @@ namespace ObsaVio.QuickViewPlugin
                             Utilities.Logger.LogError("Threw exception", "ObsaVio.QuickViewPlugin.QV.DiscoverDevices", e);
                         }
                     }
+                    mutex.ReleaseMutex();
                 }
             }
         }
@@ -569,6 +570,7 @@ namespace ObsaVio.QuickViewPlugin
                             Utilities.Logger.LogError("Threw exception", "ObsaVio.QuickViewPlugin.QV.CheckForAlerts", e);
                         }
                     }
+                    mutex.ReleaseMutex();
                 }
             }
         }
@@ -659,7 +661,8 @@ namespace ObsaVio.QuickViewPlugin
                                 Color = "Green",
                                 Name = Utilities.GetLocalizedString("SOFTWARE_UPDATE_AVAILABLE") + " " + UpdateVersion,
                                 Description = Utilities.GetLocalizedString("SOFTWARE_UPDATE_DESCRIPTION"),
-                                Time = DateTime.Now
+                                Time = DateTime.Now,
+                                Action = new SoftwareUpdateNotificationAction()
                             };
                             PostNotification(notification);
                         }
