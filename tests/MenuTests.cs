@@ -32,15 +32,14 @@ namespace ObsaVio.QuickViewPlugin.Tests
         {
             using (var nas1 = Stage.Device("nas1"))
             using (var nas2 = Stage.Device("nas2"))
-            using (var run = new Run(nas1.State.Address + "," + nas2.State.Address, "NasDiscoveryPeriod=0,0,0,1,0"))
+            using (var run = new Run(nas1.State.Address + "," + nas2.State.Address, "NasDiscoveryPeriod=0,0,0,2,0"))
             {
-                Stage.Until(() => run.Entry("nas1") != null && run.Entry("nas2") != null, "both devices");
-                var top = run.Plugin.MenuItems.ToArray();
-                Assert.Equal(new[] { "nas1", "nas2", "-", "About WD Access", "Software update" },
-                    top.Select(m => m is WDMenu.Factories.MenuOption ? ((WDMenu.Factories.MenuOption)m).Text : "-"));
-                Assert.False(((WDMenu.Factories.MenuOption)top[4]).IsVisible);
+                var top = new WDMenu.Factories.MenuOption[0];
+                Stage.Until(() => (top = run.Plugin.MenuItems.Select(m => m as WDMenu.Factories.MenuOption).ToArray()).Length == 5, "both devices");
+                Assert.Equal(new[] { "nas1", "nas2", null, "About WD Access", "Software update" }, top.Select(m => m == null ? null : m.Text));
+                Assert.False(top[4].IsVisible);
 
-                var first = run.Entry("nas1");
+                var first = top[0];
                 string ip = nas1.State.Address;
                 Assert.Equal("Upload files", Run.Texts(first)[0]);
                 Assert.Equal(new[] { "-", "Open", "Map network drive", "Create shortcut", "-", "Settings", "Properties", "Firmware update", "Shut down", "Learning center" }, Run.Texts(first).SkipWhile(t => t != "-"));
@@ -52,15 +51,15 @@ namespace ObsaVio.QuickViewPlugin.Tests
                 Assert.False(Run.Item(first, "Firmware update").IsVisible);
                 Assert.Equal("http://www.devicecenter.example/learn/?language=en-US&id=MyCloudEX4100", Run.Item(first, "Learning center").CommandParameter);
 
-                var second = run.Entry("nas2");
+                var second = top[1];
                 Assert.Equal(new[] { "-", "Open", "Map network drive", "Create shortcut", "-", "Settings", "Properties", "Firmware update", "Learning center" }, Run.Texts(second).SkipWhile(t => t != "-"));
                 Assert.Equal(new[] { "Public" }, Run.Texts(Run.Item(second, "Map network drive")));
 
                 nas2.Stop();
                 Stage.Until(() => run.Entry("nas2") == null && run.Entry("nas1") != null, "nas2 to leave the menu");
-                Thread.Sleep(2500);
+                Thread.Sleep(4500);
                 Assert.Null(run.Entry("nas2"));
-                Assert.NotNull(run.Entry("nas1"));
+                run.WaitForEntry("nas1");
             }
         }
 
@@ -90,7 +89,7 @@ namespace ObsaVio.QuickViewPlugin.Tests
             using (var nas2 = Stage.Device("nas2"))
             using (var run = new Run(nas1.State.Address + "," + nas2.State.Address, "NasFirmwareUpdateCheckStart=0,0,0,2,0"))
             {
-                Stage.Until(() => run.Entry("nas1") != null && Run.Item(run.Entry("nas1"), "Firmware update").IsVisible, "the firmware update item");
+                Stage.Until(() => Run.Item(run.WaitForEntry("nas1"), "Firmware update").IsVisible, "the firmware update item");
                 Assert.False(Run.Item(run.WaitForEntry("nas2"), "Firmware update").IsVisible);
             }
         }

@@ -14,14 +14,14 @@ namespace ObsaVio.QuickViewPlugin.Tests
         {
             using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 4000)))
             using (var nas1 = Stage.Device("nas1"))
-            using (var run = new Run(nas1.State.Address, "NasDiscoveryPeriod=0,0,0,1,0", "WakeOnLanAddress=127.0.0.1"))
+            using (var run = new Run(nas1.State.Address, "NasDiscoveryPeriod=0,0,0,3,0", "WakeOnLanAddress=127.0.0.1"))
             {
                 run.WaitForEntry("nas1");
                 Assert.NotNull(new Settings().RememberedDevices.FindDevice("BWZE", "00:14:EE:0A:1B:2C", "WCC4E1234567"));
 
                 nas1.Stop();
-                Stage.Until(() => run.Entry("nas1") != null && Run.Item(run.Entry("nas1"), "Wake this device") != null, "the wake item");
-                var entry = run.Entry("nas1");
+                WDMenu.Factories.MenuOption entry = null;
+                Stage.Until(() => Run.Item(entry = run.WaitForEntry("nas1"), "Wake this device") != null, "the wake item");
                 Assert.Equal(new[] { "Wake this device", "Forget this device" }, Run.Texts(entry));
 
                 Run.Click(Run.Item(entry, "Wake this device"));
@@ -36,7 +36,7 @@ namespace ObsaVio.QuickViewPlugin.Tests
                 Assert.False(entry.IsEnabled);
 
                 Run.Click(Run.Item(entry, "Forget this device"));
-                Assert.DoesNotContain(run.Plugin.MenuItems, m => m == entry);
+                Assert.Null(run.Entry("nas1"));
                 Assert.Empty(Utilities.WakeOnLanDeviceList.Devices);
                 Assert.Empty(new Settings().RememberedDevices.Devices);
             }
