@@ -291,7 +291,7 @@ namespace QuickViewStubs
                 new XElement("title", a.Title),
                 new XElement("link", String.Format("http://{0}/alerts?alert_id={1}&timestamp={2}", State.Address, a.Id, a.Timestamp)),
                 new XElement("description", a.Description),
-                new XElement("pubDate", a.PubDate ?? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(a.Timestamp).ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture))));
+                new XElement("pubDate", a.PubDate ?? ((DateTime)new WDUtilities.PosixDateTime(a.Timestamp)).ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture))));
             return new XElement("rss", new XAttribute("version", "2.0"),
                 new XElement("channel", new XElement("title", State.Name + " alerts"), items));
         }
