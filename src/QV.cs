@@ -61,7 +61,7 @@ namespace ObsaVio.QuickViewPlugin
         static QV()
         {
             ServicePointManager.ServerCertificateValidationCallback = CertificateValidationCallback;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
         }
 
         private static readonly HashSet<string> _NasHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

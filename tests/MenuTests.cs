@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using ObsaVio.QuickViewPlugin.Properties;
 using Xunit;
@@ -18,6 +19,7 @@ namespace ObsaVio.QuickViewPlugin.Tests
             using (var run = new Run(""))
             {
                 run.WaitFor("Ready to use");
+                Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
             }
             Assert.False(new Settings().FirstRun);
             using (var run = new Run(""))
