@@ -40,9 +40,9 @@ namespace ObsaVio.QuickViewPlugin
         {
             _DasDeviceViewModel = device;
             _DevicePropertyList = new ObservableCollection<DasProperty>();
-            // GetStorageUsage reads DAS and DriveInfo outside any try. A device model that is not
-            // a DASDeviceModel, or a drive DriveInfo cannot read, therefore throws out of this
-            // constructor. The three status rows that follow catch, log and show UNKNOWN instead.
+            // GetStorageUsage reads DAS outside any try. A device model that is not a
+            // DASDeviceModel therefore throws out of this constructor; a drive DriveInfo cannot
+            // read shows UNKNOWN, as the three status rows that follow do.
             _DevicePropertyList.Add(new DasProperty(Utilities.GetLocalizedString("STORAGE_USAGE"), this.GetStorageUsage()));
             _DevicePropertyList.Add(new DasProperty(Utilities.GetLocalizedString("TEMPERATURE"), this.GetDiskTemperature()));
             _DevicePropertyList.Add(new DasProperty(Utilities.GetLocalizedString("LOCKED"), this.GetLockedStatus()));
@@ -212,12 +212,21 @@ namespace ObsaVio.QuickViewPlugin
                 ulong spaceUsed = 0;
                 DriveInfo driveInfo;
 
-                foreach (char driveLetter in this.DAS.PartitionDriveLetters)
+                try
                 {
-                    driveInfo = new DriveInfo(driveLetter.ToString());
-                    // AvailableFreeSpace honours the current user's disk quota, so space withheld
-                    // by a quota counts as used here.
-                    spaceUsed += (ulong)(driveInfo.TotalSize - driveInfo.AvailableFreeSpace);
+                    foreach (char driveLetter in this.DAS.PartitionDriveLetters)
+                    {
+                        driveInfo = new DriveInfo(driveLetter.ToString());
+                        // AvailableFreeSpace honours the current user's disk quota, so space withheld
+                        // by a quota counts as used here.
+                        spaceUsed += (ulong)(driveInfo.TotalSize - driveInfo.AvailableFreeSpace);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A locked or not ready partition has no size to read.
+                    Utilities.Logger.LogError("Threw exception", "ObsaVio.QuickViewPlugin.DasPropertiesDialog.GetStorageUsage", ex);
+                    return Utilities.GetLocalizedString("UNKNOWN");
                 }
 
                 // calculate percentage used

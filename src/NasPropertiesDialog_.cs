@@ -117,7 +117,8 @@ namespace ObsaVio.QuickViewPlugin
 
             // Get device firmware version
             Version firmwareVersion = NasActions.GetFirmwareVersion(ipAddress);
-            string firmwareVersionString = string.Format("{0}.{1}.{2}", firmwareVersion.Major, firmwareVersion.Minor, firmwareVersion.Build);
+            // A device that gives no version comes back as the default Version (0.0): no row then.
+            string firmwareVersionString = firmwareVersion == new Version() ? string.Empty : string.Format("{0}.{1}.{2}", firmwareVersion.Major, firmwareVersion.Minor, firmwareVersion.Build);
             if (!string.IsNullOrEmpty(firmwareVersionString))
                 propertyList.Add(new NasProperty(Utilities.GetLocalizedString("FIRMWARE_VERSION_lbl"), firmwareVersionString));
 
