@@ -285,8 +285,8 @@ namespace ObsaVio.QuickViewPlugin
 
         void OnStartUpdateButton_Click(object sender, RoutedEventArgs e)
         {
-            // Setting Updating first hides the start button and disables Close until a poll
-            // reports Done or Failed.
+            // Setting Updating first hides the start button and disables Close until the update
+            // ends as Done or Failed.
             State = States.Updating;
 
             // Polling runs off the UI thread because it sleeps between requests.
@@ -402,10 +402,15 @@ namespace ObsaVio.QuickViewPlugin
                     // Reached only when the loop ended as done.
                     Utilities.Logger.Log("Firmware update done, waiting for device reboot.", "ObsaVio.QuickViewPlugin.UpdateFirmwareProgressDialog");
                 }
+                else
+                {
+                    Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new System.Action(() => State = States.Failed));
+                }
             }
             catch(Exception exception)
             {
                 Utilities.Logger.LogError("Threw an exception", "ObsaVio.QuickViewPlugin.UpdateFirmwareProgressDialog", exception);
+                Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new System.Action(() => State = States.Failed));
             }
         }
 
