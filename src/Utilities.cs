@@ -335,14 +335,7 @@ namespace ObsaVio.QuickViewPlugin
             bool result = false;
             if (WakeOnLanDeviceType.IsSupported(modelNumber))
             {
-                // This calls RemoveDevice, so a true result also deletes the device from the
-                // remembered list and saves settings; calling this as a pure check changes stored
-                // state.
-                result = Settings.Default.RememberedDevices.RemoveDevice(modelNumber, macAddress, serialNumber);
-                if (result)
-                {
-                    Settings.Default.Save();
-                }
+                result = Settings.Default.RememberedDevices.FindDevice(modelNumber, macAddress, serialNumber) != null;
             }
             return result;
         }

@@ -17,6 +17,7 @@ namespace ObsaVio.QuickViewPlugin.Tests
             using (var run = new Run(nas1.State.Address, "NasDiscoveryPeriod=0,0,0,3,0", "WakeOnLanAddress=127.0.0.1"))
             {
                 run.WaitForEntry("nas1");
+                Assert.True(Utilities.IsWakeOnLanDeviceExists("BWZE", "00:14:EE:0A:1B:2C", "WCC4E1234567"));
                 Assert.NotNull(new Settings().RememberedDevices.FindDevice("BWZE", "00:14:EE:0A:1B:2C", "WCC4E1234567"));
 
                 nas1.Stop();
