@@ -1798,7 +1798,7 @@ namespace ObsaVio.QuickViewPlugin
         {
             if (notification != null && (string.IsNullOrEmpty(notification.Type) == false) && (string.IsNullOrEmpty(notification.ID) == false))
             {
-                var names = notification.Name.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+                var names = notification.Name.Split(new string[] { " - " }, StringSplitOptions.RemoveEmptyEntries);
                 if (names.Count() > 0 && string.IsNullOrEmpty(names[0]) == false)
                 {
                     string hostname = names[0].Trim();

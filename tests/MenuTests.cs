@@ -68,19 +68,25 @@ namespace ObsaVio.QuickViewPlugin.Tests
         [Fact]
         public void EachAlertBecomesANotificationOnDiscoveryAndAgainOnTheAlertTimer()
         {
-            using (var nas1 = Stage.Device("nas1", s => s.Alerts[1].PubDate = "some day last week, not a date"))
+            using (var nas1 = Stage.Device("nas1", s => { s.Name = "nas-1"; s.Alerts[1].PubDate = "some day last week, not a date"; }))
             using (var run = new Run(nas1.State.Address, "NasAlertCheckStart=0,0,0,6,0"))
             {
                 Stage.Until(() => run.Notifications.Count(n => n.Type == nas1.State.Address) == 4, "the alerts twice", 30);
                 var alerts = run.Notifications.Where(n => n.Type == nas1.State.Address).ToArray();
-                var full = alerts.First(n => n.Name == "nas1 - Volume almost full");
+                var full = alerts.First(n => n.Name == "nas-1 - Volume almost full");
                 Assert.Equal("7", full.ID);
                 Assert.Equal("Volume_1 is 90% full.", full.Description);
                 Assert.Equal(new DateTime(1970, 1, 1).AddSeconds(1765700000), full.Time);
-                var fan = alerts.First(n => n.Name == "nas1 - Fan stopped");
+                var fan = alerts.First(n => n.Name == "nas-1 - Fan stopped");
                 Assert.Equal("4", fan.ID);
                 Assert.Equal(new DateTime(1970, 1, 1).AddSeconds(1765600000), fan.Time);
                 Assert.Equal(2, alerts.Count(n => n.ID == "7"));
+
+                // Dismissing an alert clears it on the NAS named before " - ". The admin login that this needs names WPF
+                // types, which Mono lacks, so the log shows that the clear was asked of this NAS.
+                run.Plugin.NotificationRemoved(full);
+                string log = File.ReadAllText(Path.Combine(Stage.Root, "data", "WD Access", Environment.UserName, "WD Access.log"));
+                Assert.Contains("NasActions.ClearAlert: Threw exception : device = " + nas1.State.Address + ", alert ID = 7", log);
             }
         }
 
