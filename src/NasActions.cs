@@ -416,12 +416,14 @@ namespace ObsaVio.QuickViewPlugin
                 }
 
                 // Send packet via UDP, to the WakeOnLanAddress setting or else to the broadcast address
-                UdpClient client = new UdpClient();
-                // With the setting empty the packet goes to the limited broadcast address on UDP
-                // port 4000, so it reaches only the local subnet.
-                string wakeOnLanAddress = Utilities.GetAppSetting("WakeOnLanAddress");
-                client.Connect(String.IsNullOrEmpty(wakeOnLanAddress) ? IPAddress.Broadcast : IPAddress.Parse(wakeOnLanAddress), 4000);
-                client.Send(packet, packet.Length);
+                using (UdpClient client = new UdpClient())
+                {
+                    // With the setting empty the packet goes to the limited broadcast address on UDP
+                    // port 4000, so it reaches only the local subnet.
+                    string wakeOnLanAddress = Utilities.GetAppSetting("WakeOnLanAddress");
+                    client.Connect(String.IsNullOrEmpty(wakeOnLanAddress) ? IPAddress.Broadcast : IPAddress.Parse(wakeOnLanAddress), 4000);
+                    client.Send(packet, packet.Length);
+                }
 
                 // True means the datagram was handed to the socket; no reply from the device is
                 // awaited.
@@ -512,7 +514,7 @@ namespace ObsaVio.QuickViewPlugin
         {
             // When the parsing below is skipped, the result stays all zeros.
             byte[] byteArray = new byte[6];
-            if (!String.IsNullOrEmpty(macAddress) || macAddress.Length < 12)
+            if (!String.IsNullOrEmpty(macAddress) && macAddress.Length >= 12)
             {
                 // Colons and dashes are removed, so "00:11:22:33:44:55" and "00-11-22-33-44-55"
                 // both become twelve hex digits.
