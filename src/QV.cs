@@ -209,7 +209,7 @@ namespace ObsaVio.QuickViewPlugin
                             case TransferStatusEnum.TRANSFER_COMPLETE_errors:
                                 // Upload completed with errors
                                 name = UPLOAD_COMPLETE;
-                                string successFormatString = (status.TotalCount == 1) ? SOME_FILES_UPLOADED_FORMAT : NO_FILE_UPLOADED_FORMAT;
+                                string successFormatString = (status.ErrorCount < status.TotalCount) ? SOME_FILES_UPLOADED_FORMAT : NO_FILE_UPLOADED_FORMAT;
                                 string errorFormatString = (status.ErrorCount == 1) ? FILE_FAILED_TO_UPLOAD : FILES_FAILED_TO_UPLOAD;
                                 description = string.Format(successFormatString, status.TotalCount - status.ErrorCount, status.TotalCount) + " " + string.Format(errorFormatString, status.ErrorCount);
                                 break;
