@@ -296,6 +296,10 @@ namespace ObsaVio.QuickViewPlugin
                 _NasAlertCheckingTimer.Dispose();
                 _NasAlertCheckingTimer = null;
             }
+            _NasDiscoveryTimer.Dispose();
+            _SoftwareUpdateCheckTimer.Dispose();
+            _NasFirmwareUpdateCheckTimer.Dispose();
+            _SingleInstanceMutex.Dispose();
             _CTS.Cancel();
         }
 

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Threading;
 using ObsaVio.WDTransfer;
 using QuickViewStubs;
@@ -195,13 +194,11 @@ namespace ObsaVio.QuickViewPlugin.Tests
             item.Command.Execute(item.CommandParameter);
         }
 
-        /// <summary>Disposes the plug-in; then, as the host's process ends, its transfer events and instance mutex go.</summary>
+        /// <summary>Disposes the plug-in; then, as the host's process ends, its transfer events go.</summary>
         public void Dispose()
         {
             Plugin.Dispose();
             WDTransferMain.GetInstance().TransferStatusEvent -= Plugin.OnTransferStatusEvent;
-            var mutex = (Mutex)typeof(QV).GetField("_SingleInstanceMutex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Plugin);
-            mutex.Dispose();
         }
     }
 }
