@@ -37,7 +37,7 @@ namespace ObsaVio.QuickViewPlugin
             this.InitializeComponent();
 
             // borderless dialog can be moved with left mouse button
-            this.MouseLeftButtonDown += this.MessageBoxClose_MouseLeftButtonDown;
+            this.MouseLeftButtonDown += this.OnMouseLeftButtonDown;
 
             this.Owner = Application.Current.MainWindow;
             this.WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -163,7 +163,7 @@ namespace ObsaVio.QuickViewPlugin
             e.Handled = true;
         }
 
-        private void MessageBoxClose_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             this.DragMove();
         }

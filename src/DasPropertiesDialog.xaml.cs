@@ -181,13 +181,13 @@ namespace ObsaVio.QuickViewPlugin
         {
             get
             {
-                ObsaVio.DeviceDiscoveryModel.DASDeviceModel DAS = this._DasDeviceViewModel.DeviceModel as ObsaVio.DeviceDiscoveryModel.DASDeviceModel;
-                if (DAS == null)
+                ObsaVio.DeviceDiscoveryModel.DASDeviceModel dasDeviceModel = this._DasDeviceViewModel.DeviceModel as ObsaVio.DeviceDiscoveryModel.DASDeviceModel;
+                if (dasDeviceModel == null)
                 {
                     throw new NullReferenceException();
                 }
 
-                return DAS;
+                return dasDeviceModel;
             }
         }
 
@@ -256,7 +256,7 @@ namespace ObsaVio.QuickViewPlugin
         /// </summary>
         private string GetDiskTemperature()
         {
-            string getDiskTemperature;
+            string diskTemperature;
 
             try
             {
@@ -272,21 +272,21 @@ namespace ObsaVio.QuickViewPlugin
                         switch (diskStatus)
                         {
                             case 0:
-                                getDiskTemperature = Utilities.GetLocalizedString("OK");
+                                diskTemperature = Utilities.GetLocalizedString("OK");
                                 break;
                             case 1:
-                                getDiskTemperature = Utilities.GetLocalizedString("WARM"); ;
+                                diskTemperature = Utilities.GetLocalizedString("WARM"); ;
                                 break;
                             case 2:
-                                getDiskTemperature = Utilities.GetLocalizedString("HOT");
+                                diskTemperature = Utilities.GetLocalizedString("HOT");
                                 break;
                             default:
                                 // No case for case -1
-                                getDiskTemperature = Utilities.GetLocalizedString("UNKNOWN");
+                                diskTemperature = Utilities.GetLocalizedString("UNKNOWN");
                                 break;
                         }
 
-                        return getDiskTemperature;
+                        return diskTemperature;
                     }
                 }
             }
@@ -304,7 +304,7 @@ namespace ObsaVio.QuickViewPlugin
         /// </summary>
         private string GetLockedStatus()
         {
-            string getLockStatus;
+            string lockStatus;
 
             try
             {
@@ -316,27 +316,27 @@ namespace ObsaVio.QuickViewPlugin
                         switch (diskStatus)
                         {
                             case 0:
-                                getLockStatus = Utilities.GetLocalizedString("UNENCRYPTED");
+                                lockStatus = Utilities.GetLocalizedString("UNENCRYPTED");
                                 break;
                             case 1:
-                                getLockStatus = Utilities.GetLocalizedString("UNLOCKED");
+                                lockStatus = Utilities.GetLocalizedString("UNLOCKED");
                                 break;
                             case 2:
-                                getLockStatus = Utilities.GetLocalizedString("LOCKED");
+                                lockStatus = Utilities.GetLocalizedString("LOCKED");
                                 break;
                             case 3:
-                                getLockStatus = Utilities.GetLocalizedString("LOCKEDOUT");
+                                lockStatus = Utilities.GetLocalizedString("LOCKEDOUT");
                                 break;
                             case 4:
-                                getLockStatus = Utilities.GetLocalizedString("UNINITIALIZED");
+                                lockStatus = Utilities.GetLocalizedString("UNINITIALIZED");
                                 break;
                             default:
                                 // No case for case -1
-                                getLockStatus = Utilities.GetLocalizedString("UNKNOWN");
+                                lockStatus = Utilities.GetLocalizedString("UNKNOWN");
                                 break;
                         }
 
-                        return getLockStatus;
+                        return lockStatus;
                     }
                 }
             }
@@ -354,7 +354,7 @@ namespace ObsaVio.QuickViewPlugin
         /// </summary>
         private string GetRaidStatus()
         {
-            string getRaidStatus;
+            string raidStatus;
 
             try
             {
@@ -366,33 +366,33 @@ namespace ObsaVio.QuickViewPlugin
                         switch (diskStatus)
                         {
                             case 0:
-                                getRaidStatus = Utilities.GetLocalizedString("NONE");
+                                raidStatus = Utilities.GetLocalizedString("NONE");
                                 break;
                             case 1:
-                                getRaidStatus = Utilities.GetLocalizedString("HEALTHY");
+                                raidStatus = Utilities.GetLocalizedString("HEALTHY");
                                 break;
                             case 2:
-                                getRaidStatus = Utilities.GetLocalizedString("DEGRADED");
+                                raidStatus = Utilities.GetLocalizedString("DEGRADED");
                                 break;
                             case 3:
-                                getRaidStatus = Utilities.GetLocalizedString("REBUILDING");
+                                raidStatus = Utilities.GetLocalizedString("REBUILDING");
                                 break;
                             case 4:
-                                getRaidStatus = Utilities.GetLocalizedString("FAILED");
+                                raidStatus = Utilities.GetLocalizedString("FAILED");
                                 break;
                             case 5:
-                                getRaidStatus = Utilities.GetLocalizedString("NOT_CONFIGURED");
+                                raidStatus = Utilities.GetLocalizedString("NOT_CONFIGURED");
                                 break;
                             case 6:
-                                getRaidStatus = Utilities.GetLocalizedString("UNKNOWN");
+                                raidStatus = Utilities.GetLocalizedString("UNKNOWN");
                                 break;
                             default:
                                 // No case for case -1
-                                getRaidStatus = Utilities.GetLocalizedString("UNKNOWN");
+                                raidStatus = Utilities.GetLocalizedString("UNKNOWN");
                                 break;
                         }
 
-                        return getRaidStatus;
+                        return raidStatus;
                     }
                 }
             }

@@ -37,7 +37,7 @@ namespace ObsaVio.QuickViewPlugin
             // and copies the maximum into both boxes' MaxLength.
             InitializeComponent();
 
-            this.MouseLeftButtonDown += MessageBoxOkCancel_MouseLeftButtonDown;
+            this.MouseLeftButtonDown += OnMouseLeftButtonDown;
 
             Owner = Application.Current.MainWindow;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -202,7 +202,7 @@ namespace ObsaVio.QuickViewPlugin
 		/// <summary>
 		/// The window has no title bar, so a left press anywhere on it drags it.
 		/// </summary>
-		void MessageBoxOkCancel_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		void OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			DragMove();
 		}

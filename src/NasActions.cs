@@ -17,7 +17,7 @@ namespace ObsaVio.QuickViewPlugin
         /// model number, so every key added here must be upper case or it can never match.
         /// </summary>
         private static Dictionary<string, string> _OlcDeviceIdDictionary;
-        private static Dictionary<string, string> _OlcDeviceIdDictionary2;
+        private static Dictionary<string, string> _ProdPageDeviceIdDictionary;
 
         /// <summary>
         /// Create a link to Online Learning Center for device.
@@ -53,28 +53,28 @@ namespace ObsaVio.QuickViewPlugin
                 _OlcDeviceIdDictionary.Add("AP2NC", "mbld");
             }
 
-            if (_OlcDeviceIdDictionary2 == null)
+            if (_ProdPageDeviceIdDictionary == null)
             {
-                _OlcDeviceIdDictionary2 = new Dictionary<string, string>();
+                _ProdPageDeviceIdDictionary = new Dictionary<string, string>();
 
-                _OlcDeviceIdDictionary2.Add("WDBLJT", "MyPassportWireless");
-                _OlcDeviceIdDictionary2.Add("WDBK8Z", "MyPassportWireless");
-                _OlcDeviceIdDictionary2.Add("WDBDAF", "MyPassportWireless");
-                _OlcDeviceIdDictionary2.Add("SQ", "mycloud");
-                _OlcDeviceIdDictionary2.Add("GLCR", "mycloud");
+                _ProdPageDeviceIdDictionary.Add("WDBLJT", "MyPassportWireless");
+                _ProdPageDeviceIdDictionary.Add("WDBK8Z", "MyPassportWireless");
+                _ProdPageDeviceIdDictionary.Add("WDBDAF", "MyPassportWireless");
+                _ProdPageDeviceIdDictionary.Add("SQ", "mycloud");
+                _ProdPageDeviceIdDictionary.Add("GLCR", "mycloud");
 
-                _OlcDeviceIdDictionary2.Add("BZVM", "mycloudmirror");
-                _OlcDeviceIdDictionary2.Add("BWVZ", "mycloudmirror");
+                _ProdPageDeviceIdDictionary.Add("BZVM", "mycloudmirror");
+                _ProdPageDeviceIdDictionary.Add("BWVZ", "mycloudmirror");
 
-                _OlcDeviceIdDictionary2.Add("KC2A", "MyCloudEX2");
-                _OlcDeviceIdDictionary2.Add("BVBZ", "MyCloudEX2Ultra");
-                _OlcDeviceIdDictionary2.Add("LT4A", "MyCloudEX4");
-                _OlcDeviceIdDictionary2.Add("BWAZ", "MyCloudEX2100");
-                _OlcDeviceIdDictionary2.Add("BWZE", "MyCloudEX4100");
-                _OlcDeviceIdDictionary2.Add("BBAZ", "MyCloudDL2100");
-                _OlcDeviceIdDictionary2.Add("BNEZ", "MyCloudDL4100");
-                _OlcDeviceIdDictionary2.Add("BBCL", "MyCloudPR2100");
-                _OlcDeviceIdDictionary2.Add("BNFA", "MyCloudPR4100");
+                _ProdPageDeviceIdDictionary.Add("KC2A", "MyCloudEX2");
+                _ProdPageDeviceIdDictionary.Add("BVBZ", "MyCloudEX2Ultra");
+                _ProdPageDeviceIdDictionary.Add("LT4A", "MyCloudEX4");
+                _ProdPageDeviceIdDictionary.Add("BWAZ", "MyCloudEX2100");
+                _ProdPageDeviceIdDictionary.Add("BWZE", "MyCloudEX4100");
+                _ProdPageDeviceIdDictionary.Add("BBAZ", "MyCloudDL2100");
+                _ProdPageDeviceIdDictionary.Add("BNEZ", "MyCloudDL4100");
+                _ProdPageDeviceIdDictionary.Add("BBCL", "MyCloudPR2100");
+                _ProdPageDeviceIdDictionary.Add("BNFA", "MyCloudPR4100");
             }
 
             // The first dictionary is checked first, so a key present in both would use the setup
@@ -83,11 +83,11 @@ namespace ObsaVio.QuickViewPlugin
             {
                 urlOlcStart = urlOlcStart + "&mod=product&device=" + _OlcDeviceIdDictionary[modelNo];
             }
-            else if (_OlcDeviceIdDictionary2.ContainsKey(modelNo))
+            else if (_ProdPageDeviceIdDictionary.ContainsKey(modelNo))
             {
                 // This replaces the base address instead of appending to it. For example, "SQ"
                 // gives the learn address with "?language=<culture>&id=mycloud".
-                urlOlcStart = urlProdPageStartMyCloud + "&id=" + _OlcDeviceIdDictionary2[modelNo];
+                urlOlcStart = urlProdPageStartMyCloud + "&id=" + _ProdPageDeviceIdDictionary[modelNo];
             }
 
             return urlOlcStart;

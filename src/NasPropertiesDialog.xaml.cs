@@ -142,10 +142,10 @@ namespace ObsaVio.QuickViewPlugin
             }
 
             // Add device raid status if device supports raid configuration
-            NASViewModelBase nasviewmodelbase = _DeviceViewModel as NASViewModelBase;
+            NASViewModelBase nasViewModelBase = _DeviceViewModel as NASViewModelBase;
             // The RAID row needs both a NASViewModelBase and RAID support; an empty status from
             // the device adds no row.
-            if ((nasviewmodelbase != null) && nasviewmodelbase.IsSupportsRaidConfiguration)
+            if ((nasViewModelBase != null) && nasViewModelBase.IsSupportsRaidConfiguration)
             {
                 string raidStatus = NasActions.GetUserRaidStatus(ipAddress);
                 if(!string.IsNullOrEmpty(raidStatus))

@@ -308,8 +308,8 @@ namespace ObsaVio.QuickViewPlugin
             // Make sure only one device discovery runs at a time for each user account
             // The user account name is used so that the mutex name is distinct for each user account
             WindowsIdentity wIdentity = WindowsIdentity.GetCurrent();
-            string cleanUserSID = Regex.Replace(wIdentity.Name, @"\W|_", "");
-            string mutexName = String.Format("DiscoverDevices{0}", cleanUserSID);
+            string cleanUserName = Regex.Replace(wIdentity.Name, @"\W|_", "");
+            string mutexName = String.Format("DiscoverDevices{0}", cleanUserName);
             bool created = false;
             using (var mutex = new Mutex(true, mutexName, out created))
             {
@@ -445,12 +445,12 @@ namespace ObsaVio.QuickViewPlugin
 
             if (!String.IsNullOrWhiteSpace(alert.link))
             {
-                var l = alert.link.Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
-                var timestampString = l.FirstOrDefault(x => x.StartsWith("timestamp", StringComparison.InvariantCultureIgnoreCase));
+                var parts = alert.link.Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
+                var timestampString = parts.FirstOrDefault(x => x.StartsWith("timestamp", StringComparison.InvariantCultureIgnoreCase));
                 if (!String.IsNullOrWhiteSpace(timestampString))
                 {
-                    l = timestampString.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-                    timestampString = l.LastOrDefault();
+                    parts = timestampString.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                    timestampString = parts.LastOrDefault();
                     if (!String.IsNullOrWhiteSpace(timestampString))
                     {
                         timestamp = Convert.ToUInt32(timestampString);
@@ -527,14 +527,14 @@ namespace ObsaVio.QuickViewPlugin
                     serializer.Deserialize(XmlReader.Create(stringReader, xmlSettings));
                     using (StringReader stringReader2 = new StringReader(responseFromServer))
                     {
-                        nas3g.rss h = serializer.Deserialize(XmlReader.Create(stringReader2, xmlSettings)) as nas3g.rss;
-                        if (h != null)
+                        nas3g.rss alertFeed = serializer.Deserialize(XmlReader.Create(stringReader2, xmlSettings)) as nas3g.rss;
+                        if (alertFeed != null)
                         {
-                            foreach (var c in h.channel)
+                            foreach (var channel in alertFeed.channel)
                             {
-                                if (c != null && c.item != null && c.item.Count() > 0)
+                                if (channel != null && channel.item != null && channel.item.Count() > 0)
                                 {
-                                    foreach (var item in c.item.OrderBy(x => epoch(x)))
+                                    foreach (var item in channel.item.OrderBy(x => epoch(x)))
                                     {
                                         if (item != null)
                                         {
@@ -724,8 +724,8 @@ namespace ObsaVio.QuickViewPlugin
                             {
                                 _FirmwareUpdateAvailableList.Add(nasDeviceModel.DeviceUniqueID);
                                 BuildNASMenu();
-                                string location = string.Format("NAS firmware update version {0} is available for: {1} {2} {3}", updateVersionInformation, nasDeviceModel.FriendlyName, nasDeviceModel.IP, nasDeviceModel.SerialNumber);
-                                Utilities.Logger.Log(location, Location_CheckForNasFirmwareUpdate);
+                                string message = string.Format("NAS firmware update version {0} is available for: {1} {2} {3}", updateVersionInformation, nasDeviceModel.FriendlyName, nasDeviceModel.IP, nasDeviceModel.SerialNumber);
+                                Utilities.Logger.Log(message, Location_CheckForNasFirmwareUpdate);
                             }
                         }
                     }
@@ -1124,8 +1124,8 @@ namespace ObsaVio.QuickViewPlugin
                             Utilities.Logger.Log("Shut down device: " + nasDeviceModel.FriendlyName + ", " + nasDeviceModel.IP + ", " + nasDeviceModel.SerialNumber, "ObsaVio.QuickViewPlugin.QV.NasShutdownCommand");
                             ChangeMenuOptionEnabledState(_MenuNAS, param, false);
 
-                            bool processExitResult = NasActions.ShutdownNAS(nasDeviceModel.IP);
-                            if (!processExitResult)
+                            bool shutdownSent = NasActions.ShutdownNAS(nasDeviceModel.IP);
+                            if (!shutdownSent)
                             {
                                 ChangeMenuOptionEnabledState(_MenuNAS, param, true);
                                 return;
@@ -1765,17 +1765,17 @@ namespace ObsaVio.QuickViewPlugin
 
         public void ExternalNotification(string[] parameters)
         {
-            string temp = string.Empty;
+            string parametersText = string.Empty;
             
             if (parameters != null)
             {
                 foreach (string s in parameters)
                 {
-                    temp += s + " ";
+                    parametersText += s + " ";
                 }
             }
 
-            Utilities.Logger.Log("Start", "ObsaVio.QuickViewPlugin.QV.ExternalNotification : parameters=" + temp);
+            Utilities.Logger.Log("Start", "ObsaVio.QuickViewPlugin.QV.ExternalNotification : parameters=" + parametersText);
 
             try
             {

@@ -212,8 +212,8 @@ namespace ObsaVio.QuickViewPlugin
             string timeValue = GetAppSetting(key);
             if (!String.IsNullOrEmpty(timeValue))
             {
-                char[] delimeter = { ',' };
-                string[] items = timeValue.Split(delimeter, StringSplitOptions.RemoveEmptyEntries);
+                char[] delimiter = { ',' };
+                string[] items = timeValue.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
                 // Exactly five comma-separated fields are required, as
                 // "days,hours,minutes,seconds,milliseconds"; e.g. "0,0,5,30,0" gives 5 minutes 30
                 // seconds. Any other count falls through to TimeSpan.Zero.
