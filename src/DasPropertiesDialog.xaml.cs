@@ -275,7 +275,7 @@ namespace ObsaVio.QuickViewPlugin
                                 diskTemperature = Utilities.GetLocalizedString("OK");
                                 break;
                             case 1:
-                                diskTemperature = Utilities.GetLocalizedString("WARM"); ;
+                                diskTemperature = Utilities.GetLocalizedString("WARM");
                                 break;
                             case 2:
                                 diskTemperature = Utilities.GetLocalizedString("HOT");

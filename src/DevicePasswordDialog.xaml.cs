@@ -297,9 +297,8 @@ namespace ObsaVio.QuickViewPlugin
         {
             // Bounds are inclusive: with 1 and 16, an empty password fails, 16 characters pass and
             // 17 fail.
-            bool valid = (password.Length >= _MinimumPasswordLength
-                && password.Length <= _MaximumPasswordLength);
-            return valid;
+            return password.Length >= _MinimumPasswordLength
+                && password.Length <= _MaximumPasswordLength;
         }
 
         private bool IsOnlyPasswordCharacters(string password)

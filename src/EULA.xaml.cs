@@ -52,10 +52,8 @@ namespace ObsaVio.QuickViewPlugin
                     Stream htmlStream = asm.GetManifestResourceStream(streamName);
                     PART_EULA.NavigateToStream(htmlStream);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    e.ToString();
-
                     // fallback to English
                     streamName =
                         string.Format(

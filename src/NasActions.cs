@@ -360,7 +360,7 @@ namespace ObsaVio.QuickViewPlugin
         public static bool IsGlacier(string modelNumber)
         {
             // This is an exact, case-insensitive match against a single model code.
-            return ((String.Compare(modelNumber, "GLCR", true) == 0) ? true : false);
+            return String.Compare(modelNumber, "GLCR", true) == 0;
         }
 
         /// <summary>
@@ -498,8 +498,7 @@ namespace ObsaVio.QuickViewPlugin
                 bool requirePasswordVerify = !String.IsNullOrEmpty(urlToFirmware) && !String.IsNullOrEmpty(newVersion) && !isMasterKey;
 
                 // Even when this returns false, the out values keep whatever the device returned.
-                var updateStatus = (status && requirePasswordVerify);
-                return updateStatus;
+                return status && requirePasswordVerify;
             }
             catch (Exception e)
             {

@@ -43,7 +43,7 @@ namespace ObsaVio.QuickViewPlugin
         /// <summary>
         /// Only code in this assembly can attach the action.
         /// </summary>
-        public WDNotify.Functions.IWDNotificationAction Action { get; internal set; }
+        public IWDNotificationAction Action { get; internal set; }
         public Dictionary<string, string> PropertyBag { get; protected set; }
     }
 }

@@ -524,22 +524,18 @@ namespace ObsaVio.QuickViewPlugin
                 XmlReaderSettings xmlSettings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
                 using (StringReader stringReader = new StringReader(responseFromServer))
                 {
-                    serializer.Deserialize(XmlReader.Create(stringReader, xmlSettings));
-                    using (StringReader stringReader2 = new StringReader(responseFromServer))
+                    nas3g.rss alertFeed = serializer.Deserialize(XmlReader.Create(stringReader, xmlSettings)) as nas3g.rss;
+                    if (alertFeed != null)
                     {
-                        nas3g.rss alertFeed = serializer.Deserialize(XmlReader.Create(stringReader2, xmlSettings)) as nas3g.rss;
-                        if (alertFeed != null)
+                        foreach (var channel in alertFeed.channel)
                         {
-                            foreach (var channel in alertFeed.channel)
+                            if (channel != null && channel.item != null && channel.item.Count() > 0)
                             {
-                                if (channel != null && channel.item != null && channel.item.Count() > 0)
+                                foreach (var item in channel.item.OrderBy(x => epoch(x)))
                                 {
-                                    foreach (var item in channel.item.OrderBy(x => epoch(x)))
+                                    if (item != null)
                                     {
-                                        if (item != null)
-                                        {
-                                            NotifyAlert(nasDeviceViewModel, item);
-                                        }
+                                        NotifyAlert(nasDeviceViewModel, item);
                                     }
                                 }
                             }
@@ -588,7 +584,7 @@ namespace ObsaVio.QuickViewPlugin
                 IEnumerable<IDeviceViewModel> nasDeviceViewModels = Enumerable.Empty<IDeviceViewModel>();
                 lock (NASes)
                 {
-                    nasDeviceViewModels = NASes.Values.ToArray().OrderBy(s => s.FriendlyName) as IEnumerable<IDeviceViewModel>;
+                    nasDeviceViewModels = NASes.Values.ToArray().OrderBy(s => s.FriendlyName);
                 }
 
                 IEnumerable<WakeOnLanDeviceType> wakeOnLanDevices = Enumerable.Empty<WakeOnLanDeviceType>();
@@ -648,7 +644,6 @@ namespace ObsaVio.QuickViewPlugin
 
 
                 var swID = Utilities.GetAppSetting("UpdateSWID");
-                var upgradeCode = Utilities.GetAppSetting("UpgradeCode");
                 string UpdateVersion = String.Empty;
 
 

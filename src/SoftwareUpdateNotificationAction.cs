@@ -23,7 +23,7 @@ namespace ObsaVio.QuickViewPlugin
         {
             // The update target is whatever the "UpdateSWID" app setting holds, and the third
             // argument is always empty.
-            ObsaVio.QuickViewPlugin.Utilities.UpdateManager.PresentUpdateDialog(ObsaVio.QuickViewPlugin.Utilities.PluginName, ObsaVio.QuickViewPlugin.Utilities.GetAppSetting("UpdateSWID"), "");
+            Utilities.UpdateManager.PresentUpdateDialog(Utilities.PluginName, Utilities.GetAppSetting("UpdateSWID"), "");
         }
 
         public void Dispose()
