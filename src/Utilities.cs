@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using WDAppPlugin;
 using ObsaVio.QuickViewPlugin.Properties;
 
@@ -243,7 +244,7 @@ namespace ObsaVio.QuickViewPlugin
         public static TimeSpan GetDisabledAsTimeSpan()
         {
             // Setting for disabled in milliseconds for timeout is -1
-            return new TimeSpan(0, 0, 0, 0, -1);
+            return Timeout.InfiniteTimeSpan;
         }
 
 
